@@ -1,0 +1,18 @@
+using AVD3BradaTorModule.ACreqing;
+
+namespace AVD3BradaTorModule
+{
+  public class CommitResultEventArgs : System.EventArgs
+  {
+    public object Tag { get; private set; }
+
+    public ACReqException Error { get; private set; }
+
+    public bool Retry { get; set; } = false;
+
+    public CommitResultEventArgs(object tag, ACReqException exception = null) {
+      Tag = tag;
+      Error = exception;
+    }
+  }
+}
