@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
+using System.Net;
 
 namespace AVD3BradaTorModule
 {
@@ -56,9 +57,37 @@ namespace AVD3BradaTorModule
              ;
     }
 
+    public class BradaTorAvmfSettings : SettingFacade
+    {
+        public static ISettingGroup SettingGroup { get; } = new SettingGroup("BradaTorAvmf");
+
+        public BradaTorCredentialSettings? Authentication => (BradaTorCredentialSettings?)GetValue(nameof(Authentication));
+        public DnsEndPoint HostEndPoint => (DnsEndPoint)GetValue(nameof(HostEndPoint))!;
+        public TimeoutSettings Timeout => (TimeoutSettings)GetValue(nameof(Timeout))!;
+        public int LocalPort => (int)GetValue(nameof(LocalPort))!;
+        public string ACreqErrorPath => (string)GetValue(nameof(ACreqErrorPath))!;
+
+        public BradaTorAvmfSettings(ISettingStore store) : base(SettingGroup, store) { }
+
+        public static IEnumerable<ISettingProperty> CreateProperties()
+        {
+            yield return From(SettingGroup, nameof(Authentication), None, AVD3UISettings.PasswordType, (BradaTorCredentialSettings?)null,
+                    (p, s) => new BradaTorCredentialSettings(s.Split(':', 2)[0], s.Split(':', 2)[1]),
+                    (p, o) => o is BradaTorCredentialSettings da ? da.Name + ":" + da.Password : "");
+            yield return From(SettingGroup, nameof(HostEndPoint), None, AVD3UISettings.UnspecifiedType, new DnsEndPoint("localhost", 9000),
+                    (p, s) => new DnsEndPoint(s.Split(':')[0], int.Parse(s.Split(':')[1])),
+                    (p, o) => o is DnsEndPoint ep ? ep.Host + ":" + ep.Port : "");
+            yield return From(SettingGroup, nameof(Timeout), None, AVD3UISettings.UnspecifiedType, new TimeoutSettings(10, 3),
+                    (p, s) => new TimeoutSettings(int.Parse(s.Split(':')[0]), int.Parse(s.Split(':')[1])),
+                    (p, o) => o is TimeoutSettings ts ? ts.Delay + ":" + ts.Count : "");
+            yield return From(SettingGroup, nameof(LocalPort), None, AVD3UISettings.UnspecifiedType, 9002);
+            yield return From(SettingGroup, nameof(ACreqErrorPath), None, AVD3UISettings.UnspecifiedType, "");
+        }
+    }
+
     public class BradaTorHttpApiSettings : SettingFacade
     {
-        public static ISettingGroup SettingGroup { get; }
+        public static ISettingGroup SettingGroup { get; } = new SettingGroup("BradaTorHttpApi");
         public static ImmutableArray<ISettingProperty> SettingProperties { get; private set; }
 
         public BradaTorCredentialSettings Credentials => (BradaTorCredentialSettings)GetValue(nameof(Credentials))!;
@@ -85,7 +114,7 @@ namespace AVD3BradaTorModule
     }
     public class BradaTorMiscSettings : SettingFacade
     {
-        public static ISettingGroup SettingGroup { get; }
+        public static ISettingGroup SettingGroup { get; } = new SettingGroup("BradaTorMisc");
         public static ImmutableArray<ISettingProperty> SettingProperties { get; private set; }
 
         public bool UploadErrors => (bool)GetValue(nameof(UploadErrors))!;

@@ -6,13 +6,13 @@ namespace AVD3BradaTorModule
   {
     public object Tag { get; private set; }
 
-    public ACReqException Error { get; private set; }
+    public ACReqException Exception { get; private set; }
 
     public bool Retry { get; set; } = false;
 
     public CommitResultEventArgs(object tag, ACReqException exception = null) {
       Tag = tag;
-      Error = exception;
+      Exception = exception;
     }
   }
 }
