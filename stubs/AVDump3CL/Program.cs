@@ -109,9 +109,9 @@ namespace AVDump3CL
                 }
                 clModule.Console.WriteProgressLines();
             }
-            clModule.Console.WriteProgressLines();
 
             clModule.OnProcessingFinished();
+            clModule.Console.WriteProgressLines();
             foreach (var module in modules)
                 module.Shutdown();
             return 0;

@@ -111,7 +111,7 @@ namespace AVD3BradaTorModule.Tests
             {
                 var output = Run([.. Account(server.UdpPort, "Alice:" + AliceKey), file]).Output;
                 Assert.StartsWith("Testing bradator connection\n", output);
-                Assert.Contains("ACreq(Done: 1 Failed: 0 Pending: 0)", output);
+                Assert.EndsWith("ACreq(Done: 1 Failed: 0 Pending: 0)\n", output);
             }
             using (var server = Server())
                 Assert.EndsWith("Couldn't establish session with bradator (WrongUsernameOrApiKey)\n", Run([.. Account(server.UdpPort, "Alice:wrong"), file]).Output);
@@ -122,7 +122,7 @@ namespace AVD3BradaTorModule.Tests
             {
                 var output = Run([.. Account(server.UdpPort, "Alice:" + AliceKey), file]).Output;
                 Assert.Contains("Client is outdated", output);
-                Assert.Contains("ACreq(Done: 1 Failed: 0 Pending: 0)", output);
+                Assert.EndsWith("ACreq(Done: 1 Failed: 0 Pending: 0)\n", output);
             }
         }
 
@@ -133,7 +133,7 @@ namespace AVD3BradaTorModule.Tests
             using (var server = Server())
             {
                 var output = Run([.. Account(server.UdpPort, "Alice:" + AliceKey, "--BradaTorMisc.PrintEd2kLink=true"), .. files]).Output;
-                Assert.Contains("ACreq(Done: 2 Failed: 0 Pending: 0)", output);
+                Assert.EndsWith("ACreq(Done: 2 Failed: 0 Pending: 0)\n", output);
                 Assert.DoesNotContain("c.bin", output);
                 Assert.Collection(server.Received,
                     report => Assert.StartsWith("Report from alice: <File><Name>a.mkv</Name><Size>3</Size>", report),
@@ -145,7 +145,7 @@ namespace AVD3BradaTorModule.Tests
             using (var server = log.Server = Server(log))
             {
                 var output = Run([.. Account(server.UdpPort, "Alice:" + AliceKey, "--BradaTorAvmf.ACreqErrorPath=" + errorPath), files[0]]).Output;
-                Assert.Contains("ACreq(Done: 0 Failed: 1 Pending: 0)", output);
+                Assert.EndsWith("ACreq(Done: 0 Failed: 1 Pending: 0)\n", output);
                 Assert.Equal([files[0] + ": Timeout / Timeout / Retrying", files[0] + ": Timeout / Timeout / Failed"], File.ReadAllLines(errorPath));
             }
         }
