@@ -129,9 +129,7 @@ namespace BradaTorServer
             lock (sessions)
                 session = sessions[sessionId];
             var ik = ACreqQueue.GenIVKey(session.Key, session.User, users.GetValueOrDefault(session.User, ""));
-            using var aes = Aes.Create();
-            aes.Key = ik[16..];
-            var report = Encoding.UTF8.GetString(Inflate(aes.DecryptCbc(data, ik[..16], PaddingMode.Zeros)));
+            var report = Encoding.UTF8.GetString(Inflate(ACreqQueue.AESDecrypt(data, ik, PaddingMode.Zeros)));
 
             var ack = Encoding.UTF8.GetBytes("202|" + (sbyte)datagram[1] + sessionId[^4..]);
             udpClient.Send(ack, ack.Length, remote);
