@@ -8,7 +8,6 @@ namespace AVDump3Lib.Misc
     [Flags]
     public enum BaseOption
     {
-        None = 0,
         CaseInsensitive = 1,
         Uri = 2,
     }

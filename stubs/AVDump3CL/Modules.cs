@@ -118,13 +118,11 @@ namespace AVDump3Lib.Reporting
     public class ReportFactory
     {
         public string Name { get; }
-        public string? Description { get; }
         public Func<FileMetaInfo, XmlReport> Create { get; }
 
         public ReportFactory(string name, string? description, Func<FileMetaInfo, XmlReport> create)
         {
             Name = name;
-            Description = description;
             Create = create;
         }
     }

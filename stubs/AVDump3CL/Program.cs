@@ -138,42 +138,39 @@ namespace AVDump3CL
         private static HashProvider Hash(string filePath, ISet<string> blockConsumers)
         {
             using var stream = File.OpenRead(filePath);
-            using var md5 = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
-            using var sha1 = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
+            using var md5 = blockConsumers.Contains("MD5") ? IncrementalHash.CreateHash(HashAlgorithmName.MD5) : null;
+            using var sha1 = blockConsumers.Contains("SHA1") ? IncrementalHash.CreateHash(HashAlgorithmName.SHA1) : null;
+            var ed2k = blockConsumers.Contains("ED2K");
             var chunkHashes = new List<byte[]>();
             var buffer = new byte[ED2KChunkSize];
             int length;
             while ((length = stream.ReadAtLeast(buffer, buffer.Length, false)) != 0)
             {
-                if (blockConsumers.Contains("ED2K"))
+                if (ed2k)
                     chunkHashes.Add(MD4(buffer.AsSpan(0, length)));
-                md5.AppendData(buffer, 0, length);
-                sha1.AppendData(buffer, 0, length);
+                md5?.AppendData(buffer, 0, length);
+                sha1?.AppendData(buffer, 0, length);
             }
 
             var provider = new HashProvider();
-            if (blockConsumers.Contains("ED2K"))
+            if (ed2k)
             {
-                if (stream.Length < ED2KChunkSize)
-                {
-                    provider.Add(HashInfoItemType.ED2K, ImmutableArray.Create(chunkHashes.Count == 0 ? MD4(default) : chunkHashes[0]));
-                }
-                else if (stream.Length % ED2KChunkSize == 0)
-                {
-                    provider.Add(HashInfoItemType.ED2K, ImmutableArray.Create(MD4(chunkHashes.Append(MD4(default)).SelectMany(x => x).ToArray())));
-                    provider.Add(HashInfoItemType.ED2K2, ImmutableArray.Create(chunkHashes.Count == 1 ? chunkHashes[0] : MD4(chunkHashes.SelectMany(x => x).ToArray())));
-                }
-                else
-                {
-                    provider.Add(HashInfoItemType.ED2K, ImmutableArray.Create(MD4(chunkHashes.SelectMany(x => x).ToArray())));
-                }
+                // A size that is a whole number of chunks has two forms in use: with an empty last chunk (ED2K) and without (ED2K2).
+                var wholeChunks = stream.Length >= ED2KChunkSize && stream.Length % ED2KChunkSize == 0;
+                provider.Add(HashInfoItemType.ED2K, ED2KRoot(wholeChunks ? chunkHashes.Append(MD4(default)).ToList() : chunkHashes));
+                if (wholeChunks)
+                    provider.Add(HashInfoItemType.ED2K2, ED2KRoot(chunkHashes));
             }
-            if (blockConsumers.Contains("MD5"))
+            if (md5 != null)
                 provider.Add(HashInfoItemType.MD5, ImmutableArray.Create(md5.GetHashAndReset()));
-            if (blockConsumers.Contains("SHA1"))
+            if (sha1 != null)
                 provider.Add(HashInfoItemType.SHA1, ImmutableArray.Create(sha1.GetHashAndReset()));
             return provider;
         }
+
+        // One chunk: its MD4 (an empty file has no chunk, and the MD4 of no chunk hashes is the MD4 of no data); else the MD4 of the chunks' MD4s.
+        private static ImmutableArray<byte> ED2KRoot(IReadOnlyList<byte[]> chunkHashes)
+            => ImmutableArray.Create(chunkHashes.Count == 1 ? chunkHashes[0] : MD4(chunkHashes.SelectMany(x => x).ToArray()));
 
         private static byte[] MD4(ReadOnlySpan<byte> data)
         {
@@ -185,7 +182,15 @@ namespace AVDump3CL
         }
     }
 
-    internal class AVD3SettingsModule : IAVD3SettingsModule
+    // The host's own modules take no part in the module lifecycle.
+    internal abstract class AVD3HostModule : IAVD3Module
+    {
+        public void Initialize(IReadOnlyCollection<IAVD3Module> modules) { }
+        public ModuleInitResult Initialized() => new(false);
+        public void Shutdown() { }
+    }
+
+    internal class AVD3SettingsModule : AVD3HostModule, IAVD3SettingsModule
     {
         public List<ISettingProperty> Properties { get; } = new();
 
@@ -199,24 +204,16 @@ namespace AVDump3CL
             ConfigurationFinished?.Invoke(this, result);
             return result;
         }
-
-        public void Initialize(IReadOnlyCollection<IAVD3Module> modules) { }
-        public ModuleInitResult Initialized() => new(false);
-        public void Shutdown() { }
     }
 
-    internal class AVD3ReportingModule : IAVD3ReportingModule
+    internal class AVD3ReportingModule : AVD3HostModule, IAVD3ReportingModule
     {
         public Dictionary<string, ReportFactory> Factories { get; } = new();
 
         public void AddReportFactory(ReportFactory reportFactory) => Factories.Add(reportFactory.Name, reportFactory);
-
-        public void Initialize(IReadOnlyCollection<IAVD3Module> modules) { }
-        public ModuleInitResult Initialized() => new(false);
-        public void Shutdown() { }
     }
 
-    internal class AVD3ProcessingModule : IAVD3ProcessingModule
+    internal class AVD3ProcessingModule : AVD3HostModule, IAVD3ProcessingModule
     {
         private static readonly string[] BlockConsumerNames = "CRC32,ED2K,MD5,SHA1,TTH,MKV,OGG".Split(',');
 
@@ -236,13 +233,9 @@ namespace AVDump3CL
             BlockConsumerFilter?.Invoke(this, e);
             return e.Accepted;
         }).ToHashSet();
-
-        public void Initialize(IReadOnlyCollection<IAVD3Module> modules) { }
-        public ModuleInitResult Initialized() => new(false);
-        public void Shutdown() { }
     }
 
-    internal class AVD3CLModule : IAVD3CLModule
+    internal class AVD3CLModule : AVD3HostModule, IAVD3CLModule
     {
         private readonly List<WaitHandle> shutdownDelays = new();
 
@@ -273,9 +266,5 @@ namespace AVDump3CL
             foreach (var waitHandle in shutdownDelays)
                 waitHandle.WaitOne();
         }
-
-        public void Initialize(IReadOnlyCollection<IAVD3Module> modules) { }
-        public ModuleInitResult Initialized() => new(false);
-        public void Shutdown() { }
     }
 }

@@ -106,8 +106,7 @@ namespace BradaTorServer
                 .Concat(BitConverter.GetBytes(minVersion))
                 .Concat(Encoding.ASCII.GetBytes(idHex))
                 .ToArray();
-            lock (sessions)
-                sessions[remote + "/" + idHex] = (user, key);
+            sessions[remote + "/" + idHex] = (user, key);
             udpClient.Send(reply, reply.Length, remote);
             log.WriteLine($"Session {idHex} for {user} ({fields[1]} {fields[2]})");
         }
@@ -125,9 +124,7 @@ namespace BradaTorServer
                 return;
 
             incoming.Remove(sessionId);
-            (string User, byte[] Key) session;
-            lock (sessions)
-                session = sessions[sessionId];
+            var session = sessions[sessionId];
             var ik = ACreqQueue.GenIVKey(session.Key, session.User, users.GetValueOrDefault(session.User, ""));
             var report = Encoding.UTF8.GetString(Inflate(ACreqQueue.AESDecrypt(data, ik, PaddingMode.Zeros)));
 
@@ -183,15 +180,16 @@ namespace BradaTorServer
         public static void Main(string[] args)
         {
             string[] Values(string name) => args.Where(a => a.StartsWith(name + "=")).Select(a => a[(name.Length + 1)..]).ToArray();
+            var httpPort = int.Parse(Values("--http-port").FirstOrDefault() ?? "9001");
             using var server = new BradaTorServer(
                 Values("--user").ToDictionary(x => x.Split(':', 2)[0], x => x.Split(':', 2)[1]),
                 Values("--anime").ToDictionary(x => int.Parse(x.Split('=', 2)[0]), x => x.Split('=', 2)[1]),
                 int.Parse(Values("--udp-port").FirstOrDefault() ?? "9000"),
-                int.Parse(Values("--http-port").FirstOrDefault() ?? "9001"),
+                httpPort,
                 short.Parse(Values("--min-version").FirstOrDefault() ?? "0"),
                 args.Contains("--disabled"),
                 Console.Out);
-            Console.WriteLine($"BradaTor stand-in server: UDP localhost:{server.UdpPort}, HTTP http://localhost:{Values("--http-port").FirstOrDefault() ?? "9001"}/");
+            Console.WriteLine($"BradaTor stand-in server: UDP localhost:{server.UdpPort}, HTTP http://localhost:{httpPort}/");
             Thread.Sleep(Timeout.Infinite);
         }
     }
