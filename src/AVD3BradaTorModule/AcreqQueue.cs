@@ -194,6 +194,7 @@ namespace AVD3BradaTorModule.ACreqing
 
             try
             {
+                CreateClient();
                 udpClient.Send(tagedIdent, tagedIdent.Length, RemoteHost);
                 ts.TraceInformation("Session request sent");
             }
@@ -201,6 +202,18 @@ namespace AVD3BradaTorModule.ACreqing
             {
                 ts.TraceData(TraceEventType.Error, 0, "Failed to send session request", e);
                 throw new ACReqException("Failed to send auth packet", e, ACReqExceptionStatus.PacketSend);
+            }
+        }
+
+        private void CreateClient()
+        {
+            lock (pendingACReqs)
+            {
+                if (!createClient)
+                    return;
+                udpClient = new UdpClient(LocalPort, RemoteHost.AddressFamily);
+                udpClient.BeginReceive(new AsyncCallback(ProcessReply), null);
+                createClient = false;
             }
         }
 
@@ -506,6 +519,11 @@ namespace AVD3BradaTorModule.ACreqing
                     ts.TraceEvent(TraceEventType.Error, 0, "Invalid reply message");
                     throw new ACReqException("Session does not match query session", ACReqExceptionStatus.SessionMismatch);
                 }
+                if (!reponseCode)
+                {
+                    ts.TraceEvent(TraceEventType.Error, 0, "Error response code {0}", Split[0]);
+                    throw new ACReqException("Error response code " + Split[0], ACReqExceptionStatus.ErrorResponse);
+                }
             }
             else
             {
@@ -628,6 +646,7 @@ namespace AVD3BradaTorModule.ACreqing
                 byte[] packet = new byte[] { 7, 0 }.Concat(Compress(Encoding.UTF8.GetBytes(ivHex).Concat(data).ToArray())).ToArray();
                 try
                 {
+                    CreateClient();
                     udpClient.Send(packet, packet.Length, RemoteHost);
                     ts.TraceInformation("Error committed");
                 }

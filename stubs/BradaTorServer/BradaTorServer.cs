@@ -31,6 +31,7 @@ namespace BradaTorServer
 
         public int UdpPort => ((IPEndPoint)udpClient.Client.LocalEndPoint!).Port;
         public ConcurrentQueue<string> Received { get; } = new();
+        public string AckCode { get; init; } = "202";
 
         public BradaTorServer(IDictionary<string, string> users, IReadOnlyDictionary<int, string> titles, int udpPort, int httpPort, short minVersion, bool disabled, TextWriter log)
         {
@@ -128,7 +129,7 @@ namespace BradaTorServer
             var ik = ACreqQueue.GenIVKey(session.Key, session.User, users.GetValueOrDefault(session.User, ""));
             var report = Encoding.UTF8.GetString(Inflate(ACreqQueue.AESDecrypt(data, ik, PaddingMode.Zeros)));
 
-            var ack = Encoding.UTF8.GetBytes("202|" + (sbyte)datagram[1] + sessionId[^4..]);
+            var ack = Encoding.UTF8.GetBytes(AckCode + "|" + (sbyte)datagram[1] + sessionId[^4..]);
             udpClient.Send(ack, ack.Length, remote);
             Show($"Report from {session.User}: {report}");
         }
@@ -176,7 +177,7 @@ namespace BradaTorServer
             }
         }
 
-        // BradaTorServer [--user=NAME:APIKEY]... [--anime=ID=TITLE]... [--udp-port=9000] [--http-port=9001] [--min-version=0] [--disabled]
+        // BradaTorServer [--user=NAME:APIKEY]... [--anime=ID=TITLE]... [--udp-port=9000] [--http-port=9001] [--min-version=0] [--disabled] [--ack-code=202]
         public static void Main(string[] args)
         {
             string[] Values(string name) => args.Where(a => a.StartsWith(name + "=")).Select(a => a[(name.Length + 1)..]).ToArray();
@@ -188,7 +189,8 @@ namespace BradaTorServer
                 httpPort,
                 short.Parse(Values("--min-version").FirstOrDefault() ?? "0"),
                 args.Contains("--disabled"),
-                Console.Out);
+                Console.Out)
+            { AckCode = Values("--ack-code").FirstOrDefault() ?? "202" };
             Console.WriteLine($"BradaTor stand-in server: UDP localhost:{server.UdpPort}, HTTP http://localhost:{httpPort}/");
             Thread.Sleep(Timeout.Infinite);
         }

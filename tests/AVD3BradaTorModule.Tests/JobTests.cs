@@ -53,8 +53,8 @@ namespace AVD3BradaTorModule.Tests
             return ((IPEndPoint)udpClient.Client.LocalEndPoint!).Port;
         }
 
-        private static BradaTorServer.BradaTorServer Server(TextWriter? log = null, int httpPort = 0, short minVersion = 0, bool disabled = false) =>
-            new(new Dictionary<string, string> { ["Alice"] = AliceKey }, new Dictionary<int, string> { [1] = "Cowboy Bebop" }, 0, httpPort, minVersion, disabled, log ?? TextWriter.Null);
+        private static BradaTorServer.BradaTorServer Server(TextWriter? log = null, int httpPort = 0, short minVersion = 0, bool disabled = false, string ackCode = "202") =>
+            new(new Dictionary<string, string> { ["Alice"] = AliceKey }, new Dictionary<int, string> { [1] = "Cowboy Bebop" }, 0, httpPort, minVersion, disabled, log ?? TextWriter.Null) { AckCode = ackCode };
 
         [Fact]
         public void Load_StopsOnAnUnknownSettingOrAValueThatDoesNotConvert()
@@ -127,7 +127,7 @@ namespace AVD3BradaTorModule.Tests
         }
 
         [Fact]
-        public void Dump_SendsTheReportOfEachDumpableFile_AndLogsADumpThatFailsAfterItsRetries()
+        public void Dump_SendsTheReportOfEachDumpableFile_AndLogsADumpThatFailsAfterItsRetries_OrIsRefused()
         {
             string[] files = [Write("a.mkv", "abc"), Write("b.avi", "hello world"), Write("c.bin", "x")];
             using (var server = Server())
@@ -147,6 +147,13 @@ namespace AVD3BradaTorModule.Tests
                 var output = Run([.. Account(server.UdpPort, "Alice:" + AliceKey, "--BradaTorAvmf.ACreqErrorPath=" + errorPath), files[0]]).Output;
                 Assert.EndsWith("ACreq(Done: 0 Failed: 1 Pending: 0)\n", output);
                 Assert.Equal([files[0] + ": Timeout / Timeout / Retrying", files[0] + ": Timeout / Timeout / Failed"], File.ReadAllLines(errorPath));
+            }
+
+            using (var server = Server(ackCode: "500"))
+            {
+                var output = Run([.. Account(server.UdpPort, "Alice:" + AliceKey), files[0]]).Output;
+                Assert.Contains("DumpError: ErrorResponse / Error response code 500 / Failed", output);
+                Assert.EndsWith("ACreq(Done: 0 Failed: 1 Pending: 0)\n", output);
             }
         }
 

@@ -17,6 +17,7 @@ namespace AVD3BradaTorModule.ACreqing
         Compression,
         SessionMismatch,
         Timeout,
+        ErrorResponse,
     }
 
     public class ACReqException : Exception
