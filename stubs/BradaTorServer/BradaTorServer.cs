@@ -1,4 +1,4 @@
-// Stand-in for the BradaTor server, written from the client's side (src/AVD3BradaTorModule/AcreqQueue.cs): it sets up ACReq
+// Stand-in for the BradaTor server, written from the client's side (src/AVD3BradaTorModule/ACreqing/ACreqQueue.cs): it sets up ACReq
 // sessions, takes the reports and the error packets that clients send over UDP, and serves anime titles over HTTP (GET /anime/{id}).
 // It listens on this machine only.
 using AVD3BradaTorModule.ACreqing;
