@@ -54,7 +54,7 @@ namespace AVD3BradaTorModule
             typeof(MediaInfoLibProvider),
             typeof(HashProvider) };
 
-        internal static void dd(string path, bool isDirectory = false)
+        internal static void CreateDirectoryChain(string path, bool isDirectory = false)
         {
             if (!isDirectory)
                 path = Path.GetDirectoryName(path)!;
@@ -166,7 +166,7 @@ namespace AVD3BradaTorModule
 
                 try
                 {
-                    using var libmi = new AVDump3Lib.Information.InfoProvider.MediaInfoLibNativeMethods();
+                    using var libmi = new MediaInfoLibNativeMethods();
                     string libmiVersion = libmi.Option("Info_Version", "");
                     if (!libmiVersion.Equals("MediaInfoLib - v21.09"))
                     {
@@ -176,7 +176,7 @@ namespace AVD3BradaTorModule
                 }
                 catch (Exception ex)
                 {
-                    args.Cancel("Media Info Library not found. Error: " + ex.Message.ToString());
+                    args.Cancel("Media Info Library not found. Error: " + ex.Message);
                     return;
                 }
 
@@ -225,8 +225,8 @@ namespace AVD3BradaTorModule
             }
 
 
-            dd(settings.Avmf.ACreqErrorPath, false);
-            dd(settings.Misc.Ed2kLogPath, false);
+            CreateDirectoryChain(settings.Avmf.ACreqErrorPath, false);
+            CreateDirectoryChain(settings.Misc.Ed2kLogPath, false);
         }
 
         private void CommitResult(object? sender, CommitResultEventArgs e)
@@ -268,27 +268,27 @@ namespace AVD3BradaTorModule
                     logline = $"{tag.FilePath}: {e.Exception.Status} / {e.Exception.Message} / {(e.Retry ? "Retrying" : "Failed")}";
                 }
             }
-            else if (e.Tag is ACReqConnectionTestTag pqe)
+            else if (e.Tag is ACReqConnectionTestTag connectionTag)
             {
                 if (e.Exception == null)
                 {
-                    pqe.Success = true;
-                    pqe.WaitHandle.Set();
+                    connectionTag.Success = true;
+                    connectionTag.WaitHandle.Set();
                 }
                 else
                 {
                     if (e.Exception.Status == ACReqExceptionStatus.PacketFormat)
                     {
                         clModule.WriteLine("Client is most likely disabled. Check for updates.");
-                        pqe.ErrorMessage = "Invalid Format";
-                        pqe.WaitHandle.Set();
+                        connectionTag.ErrorMessage = "Invalid Format";
+                        connectionTag.WaitHandle.Set();
                         return;
                     }
                     if (e.Exception.Status == ACReqExceptionStatus.DisabledClientVersion)
                     {
                         clModule.WriteLine(e.Exception.Message);
-                        pqe.ErrorMessage = "Client Disabled";
-                        pqe.WaitHandle.Set();
+                        connectionTag.ErrorMessage = "Client Disabled";
+                        connectionTag.WaitHandle.Set();
                         return;
                     }
                     if (e.Exception.Status == ACReqExceptionStatus.OutdatedClient)
@@ -297,21 +297,21 @@ namespace AVD3BradaTorModule
                         Console.WriteLine(e.Exception.Message);
                         Console.ResetColor();
                         Thread.Sleep(10000);
-                        pqe.Success = true;
-                        pqe.WaitHandle.Set();
+                        connectionTag.Success = true;
+                        connectionTag.WaitHandle.Set();
                         return;
                     }
 
                     clModule.WriteLine("Pending BradaTor reply timed out");
-                    if (pqe.Retries < settings!.Avmf.Timeout.Count)
+                    if (connectionTag.Retries < settings!.Avmf.Timeout.Count)
                     {
-                        pqe.Retries++;
+                        connectionTag.Retries++;
                         e.Retry = true;
                     }
                     else
                     {
-                        pqe.ErrorMessage = e.Exception.Status.ToString();
-                        pqe.WaitHandle.Set();
+                        connectionTag.ErrorMessage = e.Exception.Status.ToString();
+                        connectionTag.WaitHandle.Set();
                     }
                 }
             }
@@ -335,10 +335,9 @@ namespace AVD3BradaTorModule
                 fileSize += fs.Length;
             }
 
-            var hashler = meta.CondensedProviders.OfType<HashProvider>().FirstOrDefault();
-            var ed2kHashArr = (hashler?.Select<ImmutableArray<byte>>(HashInfoItemType.ED2K))?.Value.ToArray();
-            var hashler2 = meta.CondensedProviders.OfType<HashProvider>().FirstOrDefault();
-            var ed2kHash2Arr = (hashler2?.Select<ImmutableArray<byte>>(HashInfoItemType.ED2K2))?.Value.ToArray();
+            var hashProvider = meta.CondensedProviders.OfType<HashProvider>().FirstOrDefault();
+            var ed2kHashArr = (hashProvider?.Select<ImmutableArray<byte>>(HashInfoItemType.ED2K))?.Value.ToArray();
+            var ed2kHash2Arr = (hashProvider?.Select<ImmutableArray<byte>>(HashInfoItemType.ED2K2))?.Value.ToArray();
             if (ed2kHashArr != null)
             {
                 string ed2kLink = $"ed2k://|file|{Path.GetFileName(meta.FileInfo.FullName)}|{fileSize}|{ed2kHashArr.ToString(BaseOption.CaseInsensitive | BaseOption.Uri)}|/";

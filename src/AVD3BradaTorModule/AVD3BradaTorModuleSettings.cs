@@ -73,7 +73,7 @@ namespace AVD3BradaTorModule
         {
             yield return From(SettingGroup, nameof(Authentication), None, AVD3UISettings.PasswordType, (BradaTorCredentialSettings?)null,
                     (p, s) => new BradaTorCredentialSettings(s.Split(':', 2)[0], s.Split(':', 2)[1]),
-                    (p, o) => o is BradaTorCredentialSettings da ? da.Name + ":" + da.Password : "");
+                    (p, o) => o is BradaTorCredentialSettings credentials ? credentials.Name + ":" + credentials.Password : "");
             yield return From(SettingGroup, nameof(HostEndPoint), None, AVD3UISettings.UnspecifiedType, new DnsEndPoint("localhost", 9000),
                     (p, s) => new DnsEndPoint(s.Split(':')[0], int.Parse(s.Split(':')[1])),
                     (p, o) => o is DnsEndPoint ep ? ep.Host + ":" + ep.Port : "");
@@ -107,7 +107,7 @@ namespace AVD3BradaTorModule
                     },
                     (p, o) =>
                     {
-                        return o is BradaTorCredentialSettings da ? da.Name + ":" + da.Password : "";
+                        return o is BradaTorCredentialSettings credentials ? credentials.Name + ":" + credentials.Password : "";
                     }
                 );
         }
