@@ -174,10 +174,10 @@ namespace AVD3BradaTorModule.ACreqing
             }
 
 
-            var ivHex = query.Id.ToString("X4");
-            ivHex += "!" + milHash + "!" + UserName + "|" + ClientName + "|" + ClientVersion.ToString() + "|" + appHash;
+            var identText = query.Id.ToString("X4");
+            identText += "!" + milHash + "!" + UserName + "|" + ClientName + "|" + ClientVersion.ToString() + "|" + appHash;
 
-            var identPlain = Encoding.UTF8.GetBytes(ivHex);
+            var identPlain = Encoding.UTF8.GetBytes(identText);
 
             byte[] ident;
             try
@@ -190,12 +190,12 @@ namespace AVD3BradaTorModule.ACreqing
                 throw new ACReqException("Failed to create encrypted Ident", e, ACReqExceptionStatus.Encryption);
             }
 
-            byte[] tagedIdent = new byte[] { 11, query.RandomByte }.Concat(ident).ToArray();
+            byte[] taggedIdent = new byte[] { 11, query.RandomByte }.Concat(ident).ToArray();
 
             try
             {
                 CreateClient();
-                udpClient.Send(tagedIdent, tagedIdent.Length, RemoteHost);
+                udpClient.Send(taggedIdent, taggedIdent.Length, RemoteHost);
                 ts.TraceInformation("Session request sent");
             }
             catch (Exception e)
@@ -399,8 +399,7 @@ namespace AVD3BradaTorModule.ACreqing
                 throw new ACReqException("Received wrong client id", ACReqExceptionStatus.PacketFormat);
             }
 
-            var clientVersion = ClientVersion;
-            if (BitConverter.ToInt16(reply, reply.Length - 11 + 2) != clientVersion)
+            if (BitConverter.ToInt16(reply, reply.Length - 11 + 2) != ClientVersion)
             {
                 ts.TraceEvent(TraceEventType.Error, 0, "Received wrong client build");
                 throw new ACReqException("Received wrong client build", ACReqExceptionStatus.PacketFormat);
@@ -413,7 +412,7 @@ namespace AVD3BradaTorModule.ACreqing
                 throw new ACReqException($"Client has been disabled: Use {minClientVersion} instead", ACReqExceptionStatus.DisabledClientVersion);
             }
 
-            if (BitConverter.ToInt16(reply, reply.Length - 11 + 5) > clientVersion && query.ACReq.Data == null)
+            if (minClientVersion > ClientVersion && query.ACReq.Data == null)
             {
                 ts.TraceEvent(TraceEventType.Warning, 0, "Client is outdated: Please switch to {0}", minClientVersion);
                 throw new ACReqException($"Client is outdated: Please switch to {minClientVersion}", ACReqExceptionStatus.OutdatedClient);
@@ -468,7 +467,7 @@ namespace AVD3BradaTorModule.ACreqing
                 var creqData = new byte[1400];
 
                 // packet type
-                creqData[0] = (byte)31;
+                creqData[0] = 31;
 
                 // rand
                 creqData[1] = query.RandomByte;
@@ -512,17 +511,17 @@ namespace AVD3BradaTorModule.ACreqing
             ts.TraceInformation("Checking ACK");
             if (response.Contains('|'))
             {
-                string[] Split = response.Split('|');
-                bool reponseCode = Split[0].Equals("202");
-                if (!sbyte.TryParse(Split[1], out sbyte session) || (session < 0 ? session + 256 : session) != query.RandomByte)
+                string[] parts = response.Split('|');
+                bool isAccepted = parts[0].Equals("202");
+                if (!sbyte.TryParse(parts[1], out sbyte session) || (session < 0 ? session + 256 : session) != query.RandomByte)
                 {
                     ts.TraceEvent(TraceEventType.Error, 0, "Invalid reply message");
                     throw new ACReqException("Session does not match query session", ACReqExceptionStatus.SessionMismatch);
                 }
-                if (!reponseCode)
+                if (!isAccepted)
                 {
-                    ts.TraceEvent(TraceEventType.Error, 0, "Error response code {0}", Split[0]);
-                    throw new ACReqException("Error response code " + Split[0], ACReqExceptionStatus.ErrorResponse);
+                    ts.TraceEvent(TraceEventType.Error, 0, "Error response code {0}", parts[0]);
+                    throw new ACReqException("Error response code " + parts[0], ACReqExceptionStatus.ErrorResponse);
                 }
             }
             else
@@ -639,11 +638,11 @@ namespace AVD3BradaTorModule.ACreqing
         {
             using (ts.CreateActivity("CommitError"))
             {
-                var hashedUserName = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(UserName + UserPassword))).Replace("-", "");
+                var hashedCredentials = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(UserName + UserPassword))).Replace("-", "");
 
-                var ivHex = ClientName + "|" + ClientVersion.ToString() + "|" + UserName + "|" + hashedUserName + "|" + errorCode + "|";
+                var errorHeader = ClientName + "|" + ClientVersion.ToString() + "|" + UserName + "|" + hashedCredentials + "|" + errorCode + "|";
                 ts.TraceInformation("Committing Exception to {0}", RemoteHost);
-                byte[] packet = new byte[] { 7, 0 }.Concat(Compress(Encoding.UTF8.GetBytes(ivHex).Concat(data).ToArray())).ToArray();
+                byte[] packet = new byte[] { 7, 0 }.Concat(Compress(Encoding.UTF8.GetBytes(errorHeader).Concat(data).ToArray())).ToArray();
                 try
                 {
                     CreateClient();
